@@ -82,6 +82,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
             _sf.IDCIC = idcic;
             _sf.ISU = isu;
             _sf.IsLoginOnceFromSingleIP = idcic.compareGlobalParam("IsLoginOnceFromSingleIP", 1, -1) == 0;
+            try { ProxyHelper.getInstance().DCIDBAccess = context.GetObject("IDCIDBAccess") as IDCIDBAccess; }
+            catch (NoSuchObjectDefinitionException) { }
 
             // create gc.
             string sLifeTime = "1800";

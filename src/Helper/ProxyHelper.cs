@@ -2,7 +2,7 @@ using System.Data;
 using System.Data.Common;
 using vs.com.dalbero.evdalor.telrerel.dci.ped.itf;
 using vs.com.dalbero.evdalor.telrerel.dci.ped;
-using vs.com.dalbero.gdsbg.telrerel.dci.ped.helper;
+using vs.com.dalbero.quabenex.telrerel.dci.ped.helper;
 
 namespace vs.com.dalbero.evdalor.telrerel.dci.wse.Helper
 {

@@ -144,7 +144,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse.SessionManage
 
         public SessionEntity createSessionEntityByToken(string IP, string sDomain, string sUserName, string sToken)
         {
-            return createSessionEntity(IP, sDomain, null, null, sToken);
+            return createSessionEntity(IP, sDomain, sUserName, null, sToken);
         }
 
         /// <summary>
