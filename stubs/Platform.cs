@@ -226,7 +226,8 @@ namespace vs.com.dalbero.quabenex.telrerel.dci.ped.reflection.wrapper
             return m_iac.GetObject(name);
         }
 
-        public T GetObject<T>(string name) where T : class
+        // Explicit, so that a call from another AppDomain finds one public GetObject(string).
+        T IApplicationContext.GetObject<T>(string name)
         {
             return m_iac.GetObject<T>(name);
         }
