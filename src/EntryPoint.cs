@@ -215,11 +215,12 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
                     mb.Name, sf.GetILOffset()));
             }
 
+            // Set before the listener is stopped, so that RunWSE leaves its loop once
+            // GetContext is released instead of rebuilding the host, or skips the loop when
+            // the host is not up yet.
+            m_IsWSEBroken = true;
             if (m_hlw != null)
             {
-                // Set before the listener is stopped, so that RunWSE leaves its loop once
-                // GetContext is released instead of rebuilding the host.
-                m_IsWSEBroken = true;
                 try
                 {
                     m_hlw.Stop();
