@@ -97,6 +97,20 @@ namespace Tests
             Assert.Throws<WebException>(() => get(Url + "session.aspx"));
         }
 
+        [Fact]
+        public void StopBeforeTheHostIsUpEndsTheWebServer()
+        {
+            Directory.SetCurrentDirectory(s_sWebRoot);
+            m_ep = createEntryPoint();
+            m_ep.init();
+            var thWeb = (Thread)typeof(EntryPoint).GetField("wesThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_ep);
+            m_thStart = new Thread(() => m_ep.start());
+            m_thStart.Start();
+            m_ep.stop();
+            Assert.True(m_thStart.Join(10000));
+            Assert.True(thWeb.Join(30000));
+        }
+
         [Theory]
         [InlineData("acl.ip.deny.list", "127.0.0.", "ProcessRequest(): you are denied !")]
         [InlineData("acl.ip.allow.list", "127.0.0.2, ::1", "ProcessRequest(): you are not allowed !")]
