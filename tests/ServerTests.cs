@@ -30,6 +30,10 @@ namespace Tests
                 "<%@ Import Namespace=\"vs.com.dalbero.evdalor.telrerel.dci.wse.SessionManage\" %>\n" +
                 "<% var se = SessionFactory.getInstance().createSessionEntity(Request.UserHostAddress, \"web\", \"pw\");\n" +
                 "   Response.Write(SessionAuthentication.getInstance().checkAuthentication(se.SessionID).SessionID); %>");
+            File.WriteAllText(Path.Combine(sRoot, "svc.asmx"),
+                "<%@ WebService Language=\"C#\" Class=\"Svc\" %>\n" +
+                "public class Svc : System.Web.Services.WebService\n" +
+                "{ [System.Web.Services.WebMethod] public string Echo(string text) { return \"echo:\" + text; } }");
             return sRoot;
         }
 
@@ -95,6 +99,18 @@ namespace Tests
             Assert.Equal("web", m_sf.getSessionEntity(sSessionID, false).UserName);
             stopServer();
             Assert.Throws<WebException>(() => get(Url + "session.aspx"));
+        }
+
+        [Fact]
+        public void WebServiceMethodsGetTheirPathAndBody()
+        {
+            startServer();
+            using (var client = new WebClient())
+            {
+                client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                Assert.Contains(">echo:a b<", client.UploadString(Url + "svc.asmx/Echo", "text=a%20b"));
+            }
+            stopServer();
         }
 
         [Fact]
