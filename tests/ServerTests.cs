@@ -66,8 +66,13 @@ namespace Tests
         {
             m_ep.stop();
             Assert.True(m_thStart.Join(10000));
-            Assert.Null(typeof(EntryPoint).GetField("wesThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_ep));
-            Assert.Null(typeof(EntryPoint).GetField("sessionThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_ep));
+            Assert.Null(workerThread("wesThread"));
+            Assert.Null(workerThread("sessionThread"));
+        }
+
+        private Thread workerThread(string sField)
+        {
+            return (Thread)typeof(EntryPoint).GetField(sField, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_ep);
         }
 
         private static HttpWebResponse get(string sUrl)
@@ -119,7 +124,7 @@ namespace Tests
             Directory.SetCurrentDirectory(s_sWebRoot);
             m_ep = createEntryPoint();
             m_ep.init();
-            var thWeb = (Thread)typeof(EntryPoint).GetField("wesThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_ep);
+            var thWeb = workerThread("wesThread");
             m_thStart = new Thread(() => m_ep.start());
             m_thStart.Start();
             m_ep.stop();
