@@ -42,13 +42,18 @@ namespace Tests
             get { return (string)m_idcic.GlobalParamMap["bind.list"]; }
         }
 
-        private void startServer()
+        private void launchServer()
         {
             Directory.SetCurrentDirectory(s_sWebRoot);
             m_ep = createEntryPoint();
             m_ep.init();
             m_thStart = new Thread(() => m_ep.start());
             m_thStart.Start();
+        }
+
+        private void startServer()
+        {
+            launchServer();
             for (int i = 0; i < 100; i++)
             {
                 try
@@ -121,12 +126,8 @@ namespace Tests
         [Fact]
         public void StopBeforeTheHostIsUpEndsTheWebServer()
         {
-            Directory.SetCurrentDirectory(s_sWebRoot);
-            m_ep = createEntryPoint();
-            m_ep.init();
+            launchServer();
             var thWeb = workerThread("wesThread");
-            m_thStart = new Thread(() => m_ep.start());
-            m_thStart.Start();
             m_ep.stop();
             Assert.True(m_thStart.Join(10000));
             Assert.True(thWeb.Join(30000));
