@@ -234,13 +234,14 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
                         wesThread = null;
                     }
                 }
+            }
 
-                if (wesThread != null)
-                {
-                    // Waits for RunWSE to return before the session manager is shut down.
-                    wesThread.Join();
-                    wesThread = null;
-                }
+            if (wesThread != null)
+            {
+                // Waits for RunWSE to return before the session manager is shut down, also when
+                // the host is still being created. A thread that start never started is not joined.
+                if (wesThread.IsAlive) wesThread.Join();
+                wesThread = null;
             }
 
             var _sgc = SessionGC.getInstance(false);
@@ -250,7 +251,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
                 _sgc.unloadGC();
                 if (sessionThread != null)
                 {
-                    sessionThread.Join();
+                    if (sessionThread.IsAlive) sessionThread.Join();
                     sessionThread = null;
                 }
             }

@@ -71,8 +71,10 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
         public void Start()
         {
             // Only one listener at a time. A restart must be Stop followed by Start, as RunWSE
-            // does when ProcessRequest returns true.
-            if (m_listener != null) throw new InvalidOperationException();
+            // does when ProcessRequest returns true. A listener that Suspend left stopped, which
+            // Stop then skips, is released here.
+            if (m_listener != null && m_listener.IsListening) throw new InvalidOperationException();
+            if (m_listener != null) m_listener.Abort();
 
             m_listener = new HttpListener();
             foreach (string s in m_asPrefix)
@@ -143,7 +145,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
             finally
             {
                 // Runs even if stopping failed. Clearing m_listener is what lets Start run again,
-                // since Start throws while a listener is still set.
+                // since Start throws while a listener still listens.
                 m_listener.Abort();
                 m_listener = null;
             }
@@ -248,10 +250,10 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
             catch (ThreadAbortException tabex)
             {
                 // This is the only path that returns true. It happens only while the listener
-                // still listens and no stop was asked for, and it tells RunWSE to rebuild the
-                // listener in place.
+                // still listens and no stop was asked for; the abort is reset, as it would
+                // otherwise be rethrown, and RunWSE rebuilds the listener in place.
                 Console.Out.WriteLine("HttpListenerWrapper.ProcessRequest(): >>>>> NEED TO FIX <<<<<\n{0}", tabex);
-                if (m_listener.IsListening && !m_IsStopped) return true; // 複原出錯的 request, 使 HttpListenerWrapper 復行運作.
+                if (m_listener.IsListening && !m_IsStopped) { Thread.ResetAbort(); return true; } // 複原出錯的 request, 使 HttpListenerWrapper 復行運作.
             }
             catch (Exception ex) // processing error
             {

@@ -4,6 +4,7 @@ using System.Net;
 using System.Reflection;
 using System.Threading;
 using vs.com.dalbero.evdalor.telrerel.dci.wse;
+using vs.com.dalbero.evdalor.telrerel.dci.wse.SessionManage;
 using Xunit;
 
 namespace Tests
@@ -131,6 +132,29 @@ namespace Tests
             m_ep.stop();
             Assert.True(m_thStart.Join(10000));
             Assert.True(thWeb.Join(30000));
+        }
+
+        [Fact]
+        public void StopBeforeStartEndsCleanly()
+        {
+            m_ep = createEntryPoint();
+            m_ep.init();
+            m_ep.stop();
+            Assert.True(m_ep.IsStopped);
+            // No GC thread took the stop signal, so it is taken here for the tests that follow.
+            SessionGC.getInstance(false).StartGC();
+        }
+
+        [Fact]
+        public void ASuspendedListenerCanBeStoppedAndStartedAgain()
+        {
+            var hlw = new HttpListenerWrapper();
+            hlw.Configure(new[] { Url }, "/", s_sWebRoot, m_iac);
+            hlw.Start();
+            hlw.Suspend();
+            hlw.Stop();
+            hlw.Start();
+            hlw.Stop();
         }
 
         [Theory]

@@ -35,6 +35,7 @@ namespace Tests
             Assert.Equal(2, m_sf.SessionCount);
             Assert.Same(bob, m_sf.removeSession("tok2"));
             Assert.Null(m_sf.removeSession("tok2"));
+            Assert.Null(m_sf.getUserNameBySessionID("tok2"));
             Assert.Same(carol, m_sf.releaseSession(carol));
             Assert.Contains("release " + carol.SessionID, isu.Calls);
             Assert.Equal(0, m_sf.SessionCount);

@@ -59,27 +59,27 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse.SessionManage
                         }
                     }
                 }
-            }
 
-            if (seResourceAttached != null)
-            {
-                if (bResAttached)
+                if (seResourceAttached != null)
                 {
-                    Console.Out.WriteLine("attachResource(): revised resource-session: PK = " + seResourceAttached.SessionID);
-                }
-                else if (bFreeRes)
-                {
-                    seResourceAttached["_OwnerSession_"] = this;
-                    Console.Out.WriteLine("attachResource(): free attached resource-session: PK = " + seResourceAttached.SessionID);
-                }
-                else
-                {
-                    seResourceAttached["_OwnerSession_"] = this;
-                    Console.Out.WriteLine("attachResource(): expired attached resource-session: PK = " + seResourceAttached.SessionID);
-                }
+                    if (bResAttached)
+                    {
+                        Console.Out.WriteLine("attachResource(): revised resource-session: PK = " + seResourceAttached.SessionID);
+                    }
+                    else if (bFreeRes)
+                    {
+                        seResourceAttached["_OwnerSession_"] = this;
+                        Console.Out.WriteLine("attachResource(): free attached resource-session: PK = " + seResourceAttached.SessionID);
+                    }
+                    else
+                    {
+                        seResourceAttached["_OwnerSession_"] = this;
+                        Console.Out.WriteLine("attachResource(): expired attached resource-session: PK = " + seResourceAttached.SessionID);
+                    }
 
-                if (IsTimeUpdated) seResourceAttached.LastAccessTime = DateTime.Now;
+                    if (IsTimeUpdated) seResourceAttached.LastAccessTime = DateTime.Now;
                                 
+                }
             }
             return seResourceAttached;
         }
@@ -259,9 +259,13 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse.SessionManage
                 {
                     iResult = 1;
                 }
-                else
+                else if (se._lastAccessTime < _lastAccessTime)
                 {
                     iResult = -1;
+                }
+                else
+                {
+                    iResult = 0;
                 }
             }
             return iResult;

@@ -428,7 +428,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse.SessionManage
 
         public string getUserNameBySessionID(String sID)
         {
-            return getSessionEntity(sID, false).UserName;
+            SessionEntity se = getSessionEntity(sID, false);
+            return se == null ? null : se.UserName;
         }
 
         /// <summary>

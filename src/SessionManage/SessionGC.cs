@@ -117,13 +117,13 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse.SessionManage
                 int iSS = (int)(DateTime.Now.Subtract(se.LastAccessTime)).TotalSeconds;
                 if ((sesisset != -1 && iSS >= sesisset))
                 {
-                    Console.Out.WriteLine("getExpiredSessions(): UN={0}, IP={1}, LT={2}, MT={3}, SID={4}: (Expired) reclaim all allocated resources.", se.UserName, se.IP, se.LastAccessTime.ToString("yyyyMMdd_HHmmss"), sesisset, se.SessionID);
+                    if (m_IsConsoleMessageShown) Console.Out.WriteLine("getExpiredSessions(): UN={0}, IP={1}, LT={2}, MT={3}, SID={4}: (Expired) reclaim all allocated resources.", se.UserName, se.IP, se.LastAccessTime.ToString("yyyyMMdd_HHmmss"), sesisset, se.SessionID);
                     if ((int)se.RunMode != 0)
                         ls.Add(se);
                 }
                 else
                 {
-                    Console.Out.WriteLine("getExpiredSessions(): UN={0}, IP={1}, LT={2}, RT={3}/{4}, SID={6}: ({5})", se.UserName, se.IP, se.LastAccessTime.ToString("yyyyMMdd_HHmmss"), sesisset == -1 ? 0 : sesisset - iSS, sesisset, iSS > 10 ? "idle" : "running", se.SessionID);
+                    if (m_IsConsoleMessageShown) Console.Out.WriteLine("getExpiredSessions(): UN={0}, IP={1}, LT={2}, RT={3}/{4}, SID={6}: ({5})", se.UserName, se.IP, se.LastAccessTime.ToString("yyyyMMdd_HHmmss"), sesisset == -1 ? 0 : sesisset - iSS, sesisset, iSS > 10 ? "idle" : "running", se.SessionID);
                 }
             }
             return ls;
