@@ -111,19 +111,19 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse.SessionManage
             List<SessionEntity> ls = new List<SessionEntity>();
             foreach (SessionEntity se in _sessionPool.SessionEntityList)
             {
-                int sesisset = _session_expired_interval;
+                int iLifeTime = _session_expired_interval;
                 if (se["_LifeTime_"] != null)
-                    sesisset = int.Parse(se["_LifeTime_"] as string);
-                int iSS = (int)(DateTime.Now.Subtract(se.LastAccessTime)).TotalSeconds;
-                if ((sesisset != -1 && iSS >= sesisset))
+                    iLifeTime = int.Parse(se["_LifeTime_"] as string);
+                int iIdleSeconds = (int)(DateTime.Now.Subtract(se.LastAccessTime)).TotalSeconds;
+                if ((iLifeTime != -1 && iIdleSeconds >= iLifeTime))
                 {
-                    if (m_IsConsoleMessageShown) Console.Out.WriteLine("getExpiredSessions(): UN={0}, IP={1}, LT={2}, MT={3}, SID={4}: (Expired) reclaim all allocated resources.", se.UserName, se.IP, se.LastAccessTime.ToString("yyyyMMdd_HHmmss"), sesisset, se.SessionID);
-                    if ((int)se.RunMode != 0)
+                    if (m_IsConsoleMessageShown) Console.Out.WriteLine("getExpiredSessions(): UN={0}, IP={1}, LT={2}, MT={3}, SID={4}: (Expired) reclaim all allocated resources.", se.UserName, se.IP, se.LastAccessTime.ToString("yyyyMMdd_HHmmss"), iLifeTime, se.SessionID);
+                    if (se.RunMode != SessionEntity.Mode.DEBUG)
                         ls.Add(se);
                 }
                 else
                 {
-                    if (m_IsConsoleMessageShown) Console.Out.WriteLine("getExpiredSessions(): UN={0}, IP={1}, LT={2}, RT={3}/{4}, SID={6}: ({5})", se.UserName, se.IP, se.LastAccessTime.ToString("yyyyMMdd_HHmmss"), sesisset == -1 ? 0 : sesisset - iSS, sesisset, iSS > 10 ? "idle" : "running", se.SessionID);
+                    if (m_IsConsoleMessageShown) Console.Out.WriteLine("getExpiredSessions(): UN={0}, IP={1}, LT={2}, RT={3}/{4}, SID={6}: ({5})", se.UserName, se.IP, se.LastAccessTime.ToString("yyyyMMdd_HHmmss"), iLifeTime == -1 ? 0 : iLifeTime - iIdleSeconds, iLifeTime, iIdleSeconds > 10 ? "idle" : "running", se.SessionID);
                 }
             }
             return ls;
