@@ -76,7 +76,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
             // null ISU.
             try { if (!string.IsNullOrEmpty(su_name)) isu = context.GetObject(su_name) as ISessionUser; }
             catch (NoSuchObjectDefinitionException) { Console.Out.WriteLine("EntryPoint.ctor: no such spring-object: name = {0}", su_name); }
-            catch (System.Reflection.TargetInvocationException) { Console.Out.WriteLine("EntryPoint.ctor: no such spring-object: name = {0}", su_name); }
+            catch (TargetInvocationException) { Console.Out.WriteLine("EntryPoint.ctor: no such spring-object: name = {0}", su_name); }
 
             var _sf = SessionFactory.getInstance();
             _sf.IDCIC = idcic;
@@ -101,7 +101,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
             { }
             // The session GC must be created here, before IsConsoleMessageShown is set below,
             // because that setter fetches the existing instance with getInstance(false).
-            var _sgc = SessionGC.getInstance(sLifeTime, sInterval, m_IsDebug);
+            SessionGC.getInstance(sLifeTime, sInterval, m_IsDebug);
 
             try
             {
@@ -227,7 +227,6 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
                 }
                 catch (AppDomainUnloadedException)
                 {
-                    var isAlive = wesThread.IsAlive;
                     if (wesThread != null)
                     {
                         wesThread.Abort();
@@ -318,10 +317,9 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
 
         private HttpListenerWrapper createApplicationHost()
         {
-            HttpListenerWrapper hlw1st = null;
             // This creates a new application domain rooted at the current directory with virtual
             // path "/". HttpListenerWrapper's assembly must be loadable from there.
-            hlw1st = (HttpListenerWrapper)
+            HttpListenerWrapper hlw = (HttpListenerWrapper)
                 ApplicationHost.CreateApplicationHost(typeof(HttpListenerWrapper), "/",
                 Directory.GetCurrentDirectory());
 
@@ -360,10 +358,10 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
             }
             _asPrefix = prefixes.ToArray();
 
-            hlw1st.Configure(_asPrefix, "/", Directory.GetCurrentDirectory(), iac);
+            hlw.Configure(_asPrefix, "/", Directory.GetCurrentDirectory(), iac);
             try
             {
-                hlw1st.Start();
+                hlw.Start();
                 Console.Out.WriteLine("createApplicationHost(): The WSE module is started.");
 
                 // tell your module that wse is opened.
@@ -378,7 +376,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
                         string s_id = ConfigInfo.GlobalParamMap["wcf.service.observer.component.id"] as string;
                         try
                         {
-                            var context = Spring.Context.Support.ContextRegistry.GetContext();
+                            var context = ContextRegistry.GetContext();
                             var wso = context.GetObject<IWCFServiceObserver>(s_id);
                             if (null == wso)
                             {
@@ -389,7 +387,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
                             wso.onServiceOpened("???");
                             break;
                         }
-                        catch (Spring.Objects.Factory.ObjectCreationException)
+                        catch (ObjectCreationException)
                         {
                             Console.WriteLine("WSE\\EntryPoint.createApplicationHost(): component-id={0} 尚未在 spring context 中生成, 無法取得!!", s_id);
                             Thread.Sleep(1500);
@@ -404,7 +402,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
                 return null;
             }
 
-            return hlw1st;
+            return hlw;
         }
         #endregion
 

@@ -138,9 +138,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
                     m_listener.Prefixes.Clear();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string _msg = ex.Message;
             }
             finally
             {
@@ -170,7 +169,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
             _res = m_listener.IsListening;
         }
 
-        public bool ProcessRequest(SessionFactory sf, vs.com.dalbero.evdalor.telrerel.dci.wse.Helper.ProxyHelper dciwh)
+        public bool ProcessRequest(SessionFactory sf, ProxyHelper dciwh)
         {
             try
             {
@@ -182,8 +181,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
                 ProxyHelper.m_dciwh = dciwh;
                 SessionFactory.s_sf = sf; // to run in external helper class
 
-                HttpListenerContext context = null;
-                context = m_listener.GetContext(); // this synchronous call ***CAN*** be destroyed by ThreadAbortedException
+                HttpListenerContext context = m_listener.GetContext(); // this synchronous call ***CAN*** be destroyed by ThreadAbortedException
                 if (m_IsStopped)
                 {
                     context.Response.Close();

@@ -27,8 +27,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse.Helper
 
         public static int GetOnlineCount()
         {
-            int num = SessionFactory.getInstance().SessionCount;
-            return num;
+            return SessionFactory.getInstance().SessionCount;
         }
 
         public static bool Login(string username, string password)

@@ -167,7 +167,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse.SessionManage
 
             if (IsLoginOnceFromSingleIP)
             {
-                SessionGC sg = SessionGC.getInstance(false);
+                SessionGC.getInstance(false);
 
                 List<SessionEntity> lstOldUsers = getSessionEntity(null, sFromIP, false);
                 foreach (SessionEntity seOld in lstOldUsers)
@@ -203,10 +203,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse.SessionManage
             }
 
             //对于APM环境下创建，是否为相同key
-            if (m_isu != null)
-            {
-                if (m_isu != null) seReturn.SessionID = m_isu.decorateSessionID(seReturn);
-            }
+            if (m_isu != null) seReturn.SessionID = m_isu.decorateSessionID(seReturn);
 
 
             if (seb != null) seReturn = seb(seReturn);

@@ -116,7 +116,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse.proxy
         {
             get
             {
-                return m_hr.PathInfo.ToString();
+                return m_hr.PathInfo;
             }
         }
 
@@ -124,7 +124,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse.proxy
         {
             get
             {
-                return m_hr.RequestType.ToString();
+                return m_hr.RequestType;
             }
         }
 
@@ -132,8 +132,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse.proxy
         {
             get
             {
-                return m_hr.ContentType.ToString()
-                       ;
+                return m_hr.ContentType;
             }
         }
 
@@ -192,8 +191,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse.proxy
                 if (m_body == "")
                 {
                     StreamReader sr = new StreamReader(m_hr.GetBufferlessInputStream());
-                    string body = sr.ReadToEnd();
-                    m_body = body;
+                    m_body = sr.ReadToEnd();
                 }
 
                 return m_body;
