@@ -55,7 +55,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
             base(idcic, idcil)
         {
             m_IsWSEBroken = false;
-            sCurrentAssmble = Assembly.GetExecutingAssembly().FullName;
+            sCurrentAssembly = Assembly.GetExecutingAssembly().FullName;
             m_hlw = null;
 
             m_areReady = new AutoResetEvent(false);
@@ -134,7 +134,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse
 
         #region HTTP GET Proxy
         private bool m_IsWSEBroken;
-        private string sCurrentAssmble;
+        private string sCurrentAssembly;
         #endregion
 
         private HttpListenerWrapper m_hlw;

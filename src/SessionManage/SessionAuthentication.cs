@@ -99,12 +99,12 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse.SessionManage
         /// <returns></returns>
         public SessionEntity checkAuthentication(string sDomain, string sSID, SessionFactory.SessionEntityBuilder<SessionEntity> seb = null)
         {
-            string sUserName = sDomain;
-            if (sUserName == null) sUserName = string.Empty;
-            else sUserName += "\\";
-            sUserName += sSID;
+            string sSessionID = sDomain;
+            if (sSessionID == null) sSessionID = string.Empty;
+            else sSessionID += "\\";
+            sSessionID += sSID;
 
-            return checkAuthentication(sUserName, seb);
+            return checkAuthentication(sSessionID, seb);
         }
 
         public SessionEntity checkAuthentication(DCISoapHeader dciSoapHeader, SessionFactory.SessionEntityBuilder<SessionEntity> seb = null)

@@ -51,9 +51,9 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.wse.SessionManage
                     }
                     else
                     {
-                        int istOwnerTimeout = 30;    //会话超时开始标记30s，超过旧的，挂载新的
-                        if (se["_OwnerTimeout_"] != null) istOwnerTimeout = Int32.Parse(se["_OwnerTimeout_"] as string);
-                        if (!bFreeRes && (DateTime.Now.Subtract(se.LastAccessTime).TotalSeconds > istOwnerTimeout))
+                        int iOwnerTimeout = 30;    //会话超时开始标记30s，超过旧的，挂载新的
+                        if (se["_OwnerTimeout_"] != null) iOwnerTimeout = Int32.Parse(se["_OwnerTimeout_"] as string);
+                        if (!bFreeRes && (DateTime.Now.Subtract(se.LastAccessTime).TotalSeconds > iOwnerTimeout))
                         {
                             seResourceAttached = se;
                         }
